@@ -1,12 +1,11 @@
 using System;
 using LightJson;
-using RALNOFEN.Study;
-using RALNOFEN.IO.Logging;
+using BGC.Study;
+using BGC.IO.Logging;
 using Stimuli.PL;
 using Cognitive.CorsiBlocks;
 using GUW;
 using Stimuli.Assessments;
-using RALNOFEN.Scripts;
 
 /// <summary>
 /// One delimited log that holds every task type in the battery. Each line starts with a tag, and
@@ -22,8 +21,8 @@ public class BatteryLog : Logger
 	/// change. The last argument, "|", is the column delimiter for every line.
 	/// </summary>
 	public BatteryLog()
-		: base(ApplicationData.Name, ApplicationData.Version, RALNOFEN.Users.PlayerData.LoggingName, Study.RALNOFENScience.Organization, 
-			Study.RALNOFENScience.Study, SettingsMenu.BatteryNumber, null, Study.RALNOFENScience.PushLogs, "|"){}
+		: base(ApplicationData.Name, ApplicationData.Version, BGC.Users.PlayerData.LoggingName, Study.BGCScience.Organization, 
+			Study.BGCScience.Study, SettingsMenu.BatteryNumber, null, Study.BGCScience.PushLogs, "|"){}
 
 	/// <summary>
 	/// The key of each entry is the tag passed first to PushLine. Its array names the columns in
@@ -144,7 +143,7 @@ public class BatteryLog : Logger
 	{
 		PushLine
 			(
-				"PasatPlus", RALNOFEN.Study.ProtocolManager.ElementNumber, "Just Keep Summing", cueType, responseType, totalTrials, correct, incorrect, noResponse, startTime, endTime
+				"PasatPlus", BGC.Study.ProtocolManager.ElementNumber, "Just Keep Summing", cueType, responseType, totalTrials, correct, incorrect, noResponse, startTime, endTime
 			);
 	}
 
@@ -462,7 +461,7 @@ public class BatteryLog : Logger
 	{
 		PushLine
 			(
-				"LetterNumber", RALNOFEN.Study.ProtocolManager.ElementNumber, hit, miss, startingSequenceLength, longestPerfectSequence, endingSequenceLength, imperfectTrials,
+				"LetterNumber", BGC.Study.ProtocolManager.ElementNumber, hit, miss, startingSequenceLength, longestPerfectSequence, endingSequenceLength, imperfectTrials,
 				correctResponsesCorrectSpot, correctResponsesWrongSpot, stimSet, averageLetterInputTime, averageNumberInputTime,
 				JsonValueToString(trialSequences), JsonValueToString(trialResponses), JsonValueToString(trialReactionTimes), timeStarted, timeFinished
 			);
@@ -502,7 +501,7 @@ public class BatteryLog : Logger
 	{
 		PushLine
 			(
-				"NBack", RALNOFEN.Study.ProtocolManager.ElementNumber, blockNumber, trials, hits, misses, falseAlarms, endingLevel, highestLevel, stimulusSet
+				"NBack", BGC.Study.ProtocolManager.ElementNumber, blockNumber, trials, hits, misses, falseAlarms, endingLevel, highestLevel, stimulusSet
 			);
 	}
 

@@ -7,7 +7,6 @@ using BGC.Audio.FilterBank;
 using BGC.Study;
 using BGC.Users;
 using BGC.UI.Dialogs;
-using BGC.Scripting.Stimuli;
 using BGC.Audio;
 using Stimuli.Pod;
 using Integrations.SLM;
