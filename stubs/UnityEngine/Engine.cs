@@ -21,11 +21,10 @@ namespace UnityEngine
                 SynchronizationContext.SetSynchronizationContext(context);
         }
 
-        internal static void Register(MonoBehaviour behaviour, bool awake = true)
+        internal static void Register(MonoBehaviour behaviour)
         {
             behaviours.Add(behaviour);
-            if (awake)
-                Call(behaviour, "Awake");
+            Call(behaviour, "Awake");
         }
 
         /// <summary>Runs one frame.</summary>

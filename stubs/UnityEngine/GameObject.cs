@@ -62,7 +62,7 @@ namespace UnityEngine
                 copy.gameObject = clone;
                 clone.components.Add(copy);
                 if (copy is MonoBehaviour behaviour)
-                    Engine.Register(behaviour, awake: false);
+                    Engine.Register(behaviour);
             }
             foreach (var child in transform.Children.ToList())
             {

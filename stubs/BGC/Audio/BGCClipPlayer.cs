@@ -25,7 +25,7 @@ namespace BGC.Audio
         }
 
         /// <summary>The streams being played now, by every player: what the game outputs.</summary>
-        public static IBGCStream[] PlayingStreams()
+        internal static IBGCStream[] PlayingStreams()
         {
             lock (players)
                 return players.Where(p => p.playing && p.stream != null).Select(p => p.stream).ToArray();
