@@ -9,7 +9,7 @@ namespace BGC.IO.Logging
     {
         private readonly object sync = new object();
 
-        public string FilePath { get; }
+        private readonly string filePath;
 
         public LocalLogger(string directory, string name)
         {
@@ -17,7 +17,7 @@ namespace BGC.IO.Logging
             Directory.CreateDirectory(folder);
             char[] invalid = Path.GetInvalidFileNameChars().Concat(new[] { '/', '\\', ':' }).ToArray();
             string safeName = new string(name.Select(c => invalid.Contains(c) ? '_' : c).ToArray()).Trim('_');
-            FilePath = Path.Combine(folder, safeName + ".txt");
+            filePath = Path.Combine(folder, safeName + ".txt");
         }
 
         public void PushLine(string line) => PushLines(new[] { line });
@@ -25,7 +25,7 @@ namespace BGC.IO.Logging
         public void PushLines(string[] lines)
         {
             lock (sync)
-                File.AppendAllLines(FilePath, lines);
+                File.AppendAllLines(filePath, lines);
         }
     }
 }

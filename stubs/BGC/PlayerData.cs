@@ -58,7 +58,5 @@ namespace BGC.Users
 
         public bool GetBool(string key, bool defaultValue = false) =>
             Values.TryGetValue(key, out string value) && bool.TryParse(value, out bool result) ? result : defaultValue;
-
-        public void SetBool(string key, bool value) => Values[key] = value.ToString();
     }
 }

@@ -9,8 +9,6 @@ namespace LightJson
     {
         private readonly List<JsonValue> items = new List<JsonValue>();
 
-        public int Count => items.Count;
-
         public JsonArray Add(JsonValue value)
         {
             items.Add(value);

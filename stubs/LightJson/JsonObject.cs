@@ -9,8 +9,6 @@ namespace LightJson
     {
         private readonly List<KeyValuePair<string, JsonValue>> properties = new List<KeyValuePair<string, JsonValue>>();
 
-        public int Count => properties.Count;
-
         public JsonObject Add(string key, JsonValue value)
         {
             properties.Add(new KeyValuePair<string, JsonValue>(key, value));

@@ -14,10 +14,6 @@ namespace LightJson
             this.value = value;
         }
 
-        public static readonly JsonValue Null = default;
-
-        public bool IsNull => value is null;
-
         public static implicit operator JsonValue(string value) => new JsonValue(value);
         public static implicit operator JsonValue(double value) => new JsonValue(value);
         public static implicit operator JsonValue(int value) => new JsonValue((double)value);

@@ -23,8 +23,6 @@ namespace UnityEngine
 
         public void SetPixel(int x, int y, Color color) => pixels[y * width + x] = color;
 
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
-
         public void Apply() { }
     }
 
@@ -32,13 +30,12 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
         {
             if (rect.width <= 0 || rect.height <= 0 || rect.x + rect.width > texture.width || rect.y + rect.height > texture.height)
                 throw new ArgumentException($"Sprite rectangle lies outside the {texture.width}x{texture.height} texture {texture.name}");
-            return new Sprite { texture = texture, rect = rect, pivot = pivot, name = texture.name };
+            return new Sprite { texture = texture, rect = rect, name = texture.name };
         }
     }
 

@@ -28,7 +28,6 @@ namespace BGC.UI.Dialogs
         public static bool IsShowing { get; private set; }
         public static string Title { get; private set; }
         public static string Body { get; private set; }
-        public static string[] Buttons { get; private set; } = new string[0];
 
         public static void ShowSimpleModal(Mode mode, string title, string body, Action<Response> callback = null) =>
             Show(title, body, mode == Mode.OK ? new[] { "OK" } : new[] { "Yes", "No" }, callback);
@@ -42,7 +41,6 @@ namespace BGC.UI.Dialogs
         {
             Title = title;
             Body = body;
-            Buttons = buttons;
             ModalDialog.callback = callback;
             IsShowing = true;
             Debug.Log($"Dialog \"{title}\": {body} [{string.Join(", ", buttons)}]");
