@@ -34,7 +34,7 @@ public static partial class Program
             CalibrationProfile profile = AudiometricCalibration.GetCustomCalibration();
             Console.WriteLine($"Stored calibration of {profile.CalibrationDate}: " +
                 $"oscillator {Count(profile.Oscillator)}, pure tone {Count(profile.PureTone)}, narrowband {Count(profile.Narrowband)} " +
-                $"broadband {profile.Broadband.Points.Count} points");
+                $", broadband {profile.Broadband.Points.Count} points");
 
             scene.View.Press();
             scene.RunUntil(() => true, 1);
