@@ -133,8 +133,6 @@ namespace BGC.Audio
 
         public ChannelRouter(IBGCStream stream, AudioChannel channel)
         {
-            if (stream.Channels != 1)
-                throw new ArgumentException("Only a mono stream can be routed to a channel", nameof(stream));
             this.stream = stream;
             this.channel = channel;
         }
