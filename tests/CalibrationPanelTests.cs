@@ -45,6 +45,8 @@ public class CalibrationPanelTests : IDisposable
     public void FirstCalibratedPointsGiveTheTargetLevelAndCancelDropsThem()
     {
         Open();
+        // Nothing is stored yet, so Validate is not offered.
+        Assert.False(scene.Connect(true, pod.PortName, "127.0.0.1", "user", "password"));
         Assert.True(scene.Connect(false, pod.PortName, "127.0.0.1", "user", "password"));
         scene.Continue.Press();
         // 250 Hz from 100 dB HL down: 100 to 85 are above the meter's ceiling; 80 to 65 are stored.

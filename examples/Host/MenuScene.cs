@@ -20,7 +20,7 @@ public class MenuScene
     public InputField Ip, UserName, Password;
     public Text Date;
     public RectTransform Table;
-    private string shownInstructions;
+    private string shownInstructions = "";
 
     public MenuScene()
     {
@@ -105,13 +105,16 @@ public class MenuScene
     }
 
     /// <summary>
-    /// Presses Calibrate (or Validate), picks the Pod's port, then types the meter's details, as a
-    /// user does; true once the screen asks for the left headphone.
+    /// Once the screen is ready, presses Calibrate (or Validate, offered only while a calibration is
+    /// stored), picks the Pod's port, then types the meter's details, as a user does; true once the
+    /// screen asks for the left headphone.
     /// </summary>
     public bool Connect(bool validate, string podPort, string ip, string userName, string password)
     {
-        RunUntil(() => true, 0.1);
-        (validate ? Cancel : Continue).Press();
+        Button start = validate ? Cancel : Continue;
+        if (!RunUntil(() => Instructions.text == "Press a button to initiate calibration", 5) || !start.interactable)
+            return false;
+        start.Press();
         RunUntil(() => Instructions.text == "Connect Pod", 5);
         ComPort.value = ComPort.options.FindIndex(o => o.text == podPort);
         Console.WriteLine($"Pod port: {ComPort.captionText}");
