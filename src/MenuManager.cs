@@ -55,12 +55,6 @@ public class MenuManager : MonoBehaviour
 
     public void PopWindowState()
     {
-        if (windowStates.Count == 0)
-        {
-            Debug.LogError("No window state to pop");
-            return;
-        }
-
         BGC.UI.Panels.ModePanel panel = GetPanel(windowStates.Pop());
         panel.FocusLost();
         panel.gameObject.SetActive(false);

@@ -46,12 +46,10 @@ namespace BGC.Parameters
     public class PropertyChoiceTitleAttribute : Attribute
     {
         public readonly string title;
-        public readonly string serializationString;
 
         public PropertyChoiceTitleAttribute(string title, string serializationString = "")
         {
             this.title = title;
-            this.serializationString = serializationString;
         }
     }
 
@@ -66,17 +64,15 @@ namespace BGC.Parameters
         }
     }
 
-    /// <summary>Declares an editable field of a class: its name, its title and its initial value.</summary>
+    /// <summary>Declares an editable field of a class: its name and its initial value.</summary>
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public abstract class FieldDisplayAttribute : Attribute
     {
         public readonly string fieldName;
-        public readonly string displayTitle;
 
         protected FieldDisplayAttribute(string fieldName, string displayTitle)
         {
             this.fieldName = fieldName;
-            this.displayTitle = displayTitle;
         }
 
         public abstract object InitialValue { get; }

@@ -76,8 +76,7 @@ namespace Integrations.SLM
             {
                 double energy = BGCClipPlayer.PlayingStreams().Sum(stream =>
                 {
-                    double[] rms = stream.GetChannelRMS().ToArray();
-                    double earRMS = rms.Length > channelIndex ? rms[channelIndex] : rms[0];
+                    double earRMS = stream.GetChannelRMS().ElementAt(channelIndex);
                     return earRMS * earRMS;
                 });
                 level = AudioInputFullScaleSPL + 10.0 * Math.Log10(energy);

@@ -39,8 +39,6 @@ namespace UnityEngine
                 FieldInfo field = null;
                 for (Type type = typeof(T); field == null && type != null; type = type.BaseType)
                     field = type.GetField(property.Name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                if (field == null)
-                    throw new ArgumentException($"{typeof(T).Name} has no serialized field {property.Name}");
                 field.SetValue(component, property.GetValue(serializedFields));
             }
             components.Add(component);

@@ -20,8 +20,7 @@ namespace Stimuli.Sounds
 
         public IBGCStream BuildStream()
         {
-            IBGCStream stream = BuildBaseStream();
-            return transformCollection?.Apply(stream) ?? stream;
+            return transformCollection.Apply(BuildBaseStream());
         }
     }
 }

@@ -14,10 +14,10 @@ namespace BGC.Audio.FilterBank
         private int position;
 
         /// <param name="centerFrequency">The band's centre; NaN marks broadband noise.</param>
-        public BandLimitedNoise(double lowerFrequency, double upperFrequency, double centerFrequency, int seed = 0)
+        public BandLimitedNoise(double lowerFrequency, double upperFrequency, double centerFrequency)
         {
             this.centerFrequency = centerFrequency;
-            var random = new System.Random(seed);
+            var random = new System.Random(0);
             samples = new float[(int)SamplingRate];
             double[] signal = new double[samples.Length];
             for (int i = 0; i < signal.Length; i++)
@@ -57,7 +57,6 @@ namespace BGC.Audio.FilterBank
             }
         }
 
-        public int Channels => 1;
         public float SamplingRate => 44100f;
         public int ChannelSamples => int.MaxValue;
 

@@ -32,8 +32,6 @@ namespace BGC.Audio
 
     public interface IBGCStream
     {
-        int Channels { get; }
-
         float SamplingRate { get; }
 
         /// <summary>Samples per channel; int.MaxValue for a stream that plays until stopped.</summary>
@@ -76,7 +74,6 @@ namespace BGC.Audio
             this.frequency = frequency;
         }
 
-        public int Channels => 1;
         public float SamplingRate => 44100f;
         public int ChannelSamples => int.MaxValue;
 
@@ -106,7 +103,6 @@ namespace BGC.Audio
             this.factor = factor;
         }
 
-        public int Channels => stream.Channels;
         public float SamplingRate => stream.SamplingRate;
         public int ChannelSamples => stream.ChannelSamples;
 
@@ -137,7 +133,6 @@ namespace BGC.Audio
             this.channel = channel;
         }
 
-        public int Channels => 2;
         public float SamplingRate => stream.SamplingRate;
         public int ChannelSamples => stream.ChannelSamples;
 
