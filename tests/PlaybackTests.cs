@@ -64,7 +64,7 @@ public class PlaybackTests : IDisposable
     [Fact]
     public void OscillatorPresentationPlaysForItsDurationAndEndsThroughUpdate()
     {
-        var presentation = new OscillatorPresentation.Builder(2000.0).Pulse(200, 200, 2).Attenuation(AudioChannel.Left, 30.0).Build();
+        var presentation = new OscillatorPresentation.Builder(2000.0).Pulse(200, 200, 1).Attenuation(AudioChannel.Left, 30.0).Build();
         Engine.Wait(player.PlayOscillatorStimulusAsync(presentation));
 
         Assert.True(player.IsPlaying);

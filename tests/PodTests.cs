@@ -13,9 +13,7 @@ public class PodTests : IDisposable
     public void Dispose() => PodManager.Release();
 
     [Theory]
-    // The writer sends a byte-order mark before the first INIT; the Pod answers that with '?'
-    // (or IDLE, asleep) and the stream goes on with the handshake.
-    [InlineData(false, new[] { "INIT", "INIT", "HELP" })]
+    [InlineData(false, new[] { "INIT", "HELP" })]
     [InlineData(true, new[] { "INIT", "WAKE", "INIT", "HELP" })]
     public async Task HandshakeLoadsTheHelpStateAndLeavesTheResetState(bool asleep, string[] handshake)
     {
@@ -23,7 +21,7 @@ public class PodTests : IDisposable
         {
             Assert.True(await PodManager.Initialize(pod.PortName));
 
-            Assert.Equal(handshake, pod.Received[..handshake.Length].Select(c => c.TrimStart('\uFEFF')));
+            Assert.Equal(handshake, pod.Received[..handshake.Length]);
             Assert.Equal("LM=1 RM=1 LS=1 RS=1 LA=1599 RA=1599 LG=15 RG=15", pod.Describe()[..47]);
             // HELP told that both filters are narrowband already, so only the gain is sent.
             int sent = pod.Received.Length;
@@ -64,5 +62,16 @@ public class PodTests : IDisposable
             await PodManager.SetGainAsync(AudioChannel.Both, 1.3);
             Assert.Equal((3, 3), (pod["LG"], pod["RG"]));
         }
+    }
+
+    [Fact]
+    public async Task WhenThePodIsUnpluggedASettingStillEnds()
+    {
+        var pod = new StandInPod().Start();
+        Assert.True(await PodManager.Initialize(pod.PortName));
+        pod.Dispose();
+
+        Task set = PodManager.SetAttenuationAsync(AudioChannel.Left, 50.0);
+        Assert.Same(set, await Task.WhenAny(set, Task.Delay(10_000)));
     }
 }

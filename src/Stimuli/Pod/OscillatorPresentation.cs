@@ -97,7 +97,7 @@ namespace Stimuli.Pod
                 this.pulseMuteTimeMS = FixPulseTimeMS(pulseMuteTimeMS);
 
                 // Computed so the number of present-mute sequences equals pulseCount
-                this.durationMS = (this.pulsePresentTimeMS + this.pulseMuteTimeMS) * (pulseCount - 1);
+                this.durationMS = (this.pulsePresentTimeMS + this.pulseMuteTimeMS) * pulseCount;
                 this.pulsing = true;
 
                 return this;

@@ -195,8 +195,9 @@ namespace Stimuli.Pod
                 // Instantiate a stream writer
                 LogDebug("Instantiating writer.");
                 // AutoFlush sends each message at once. The CR terminator is added explicitly in
-                // CheckOutgoingMessages, so NewLine only affects WriteLine.
-                podWriter = new StreamWriter(podPort.BaseStream, Encoding.UTF8)
+                // CheckOutgoingMessages, so NewLine only affects WriteLine. The encoding writes no
+                // byte-order mark ahead of the first command.
+                podWriter = new StreamWriter(podPort.BaseStream, new UTF8Encoding(false))
                 {
                     NewLine = "\r", // Manually inserted for consistency.
                     AutoFlush = true,
@@ -375,9 +376,19 @@ namespace Stimuli.Pod
                 // READ_DELAY.
                 do
                 {
-                    sentMessage = CheckOutgoingMessages();
+                    // A failed write or read is logged and the loop goes on, so pending messages
+                    // still time out.
+                    try
+                    {
+                        sentMessage = CheckOutgoingMessages();
 
-                    CheckIncomingMessages();
+                        CheckIncomingMessages();
+                    }
+                    catch (Exception e)
+                    {
+                        LogException(e, "Communicating with the Pod on port " + serialPort);
+                        sentMessage = false;
+                    }
 
                     CheckPendingMessageTimeouts();
                 }
@@ -485,16 +496,18 @@ namespace Stimuli.Pod
         {
             // Walks backwards so RemoveAt does not shift entries still to be visited. Only one
             // timeout is handled per call; any others are handled on later passes of the loop.
-            for (var i = pendingMessages.Count - 1; i >= 0; i--)
-                if (pendingMessages[i].IsTimedOut())
-                {
-                    // Handle message timeout
-                    var message = pendingMessages[i];
-                    pendingMessages.RemoveAt(i);
-                    LogWarning($"Sent Pod message \"{message.message}\". Did not receive response before timeout.");
-                    message.HandleTimeout();
-                    return;
-                }
+            // The list is shared with the threads that send, so it is read under its lock.
+            lock (pendingMessages)
+                for (var i = pendingMessages.Count - 1; i >= 0; i--)
+                    if (pendingMessages[i].IsTimedOut())
+                    {
+                        // Handle message timeout
+                        var message = pendingMessages[i];
+                        pendingMessages.RemoveAt(i);
+                        LogWarning($"Sent Pod message \"{message.message}\". Did not receive response before timeout.");
+                        message.HandleTimeout();
+                        return;
+                    }
         }
 
         /// <summary>
@@ -514,15 +527,16 @@ namespace Stimuli.Pod
             // The first pending message whose pattern matches takes the reply, so requests are
             // answered in the order they were queued. An empty responsePattern matches any reply,
             // and "?" matches every pending message, so that error goes to the oldest one.
-            for (var i = 0; i < pendingMessages.Count; i++)
-                if (pendingMessages[i].MatchesResponsePattern(message[0]))
-                {
-                    pendingMessage = pendingMessages[i];
-                    // The entry is removed before it is completed, so a TaskCompletionSource is
-                    // never given a result twice by a later reply or by the timeout check.
-                    pendingMessages.RemoveAt(i);
-                    break;
-                }
+            lock (pendingMessages)
+                for (var i = 0; i < pendingMessages.Count; i++)
+                    if (pendingMessages[i].MatchesResponsePattern(message[0]))
+                    {
+                        pendingMessage = pendingMessages[i];
+                        // The entry is removed before it is completed, so a TaskCompletionSource is
+                        // never given a result twice by a later reply or by the timeout check.
+                        pendingMessages.RemoveAt(i);
+                        break;
+                    }
 
             if (pendingMessage != null)
             {
@@ -585,12 +599,15 @@ namespace Stimuli.Pod
         /// <param name="timeoutMS">The number of milliseconds to wait for a response to <see cref="message"/> before timing out.</param>
         public void SendSynchronousMessage(string message, string responsePattern, string expectedReply, Action<bool> callback, int timeoutMS = READ_TIMEOUT_MS)
         {
-            // The message is queued for the communication loop, and its pending entry is added
-            // right after. The callback later runs on the communication task's thread with true
-            // only on an exact expectedReply match.
-            messagesToSend.Enqueue(message);
+            // The pending entry is added before the message is queued for the communication loop,
+            // so a quick reply always finds it. The callback later runs on the communication
+            // task's thread with true only on an exact expectedReply match.
             var pendingMessage = new PendingSynchronousMessage(message, responsePattern, expectedReply, callback, timeoutMS);
-            pendingMessages.Add(pendingMessage);
+            lock (pendingMessages)
+            {
+                pendingMessages.Add(pendingMessage);
+                messagesToSend.Enqueue(message);
+            }
         }
 
         /// <summary>
@@ -602,11 +619,14 @@ namespace Stimuli.Pod
         /// <param name="timeoutMS">The number of milliseconds to wait for a response to <see cref="message"/> before timing out.</param>
         public Task<bool> SendSimpleMessageAsync(string message, string responsePattern, string expectedReply, int timeoutMS = READ_TIMEOUT_MS)
         {
-            messagesToSend.Enqueue(message);
             var pendingMessage = new PendingSimpleMessage(message, responsePattern, expectedReply, timeoutMS);
             // The task resolves false on timeout and also on a "?" reply, because that also
             // matches the pattern but differs from expectedReply.
-            pendingMessages.Add(pendingMessage);
+            lock (pendingMessages)
+            {
+                pendingMessages.Add(pendingMessage);
+                messagesToSend.Enqueue(message);
+            }
             return pendingMessage.messageHandledTaskSource.Task;
         }
 
@@ -618,10 +638,13 @@ namespace Stimuli.Pod
         /// <param name="timeoutMS">The number of milliseconds to wait for a response to <see cref="message"/> before timing out.</param>
         public  Task<string> SendStringMessageAsync(string message, string responsePattern, int timeoutMS = READ_TIMEOUT_MS)
         {
-            messagesToSend.Enqueue(message);
             var pendingMessage = new PendingStringMessage(message, responsePattern, timeoutMS);
             // The task resolves to the first reply line, or to null on timeout.
-            pendingMessages.Add(pendingMessage);
+            lock (pendingMessages)
+            {
+                pendingMessages.Add(pendingMessage);
+                messagesToSend.Enqueue(message);
+            }
             return pendingMessage.messageHandledTaskSource.Task;
         }
 
@@ -634,10 +657,13 @@ namespace Stimuli.Pod
         /// <returns>The multiple lines found in response to the multi message, or null if it times out before being finished.</returns>
         public Task<string[]> SendMultiMessageAsync(string message, string responsePattern, int timeoutMS)
         {
-            messagesToSend.Enqueue(message);
             var pendingMessage = new PendingMultiMessage(message, responsePattern, timeoutMS);
             // The task resolves to all lines of the reply, or to null on timeout.
-            pendingMessages.Add(pendingMessage);
+            lock (pendingMessages)
+            {
+                pendingMessages.Add(pendingMessage);
+                messagesToSend.Enqueue(message);
+            }
             return pendingMessage.messageHandledTaskSource.Task;
         }
 
