@@ -510,7 +510,7 @@ public class PodCalibrationPanel : SubFrame {
 		string comPortString = comPorts[comPortDropdown.value];
 		// 19200 is the serial baud rate passed to PodManager.
 		completed = await PodManager.Initialize(comPortString, 19200);
-		if (!completed || calibrationCancellationSource.IsCancellationRequested)
+		if (!completed || (calibrationCancellationSource?.IsCancellationRequested ?? true))
 		{
 			errorText = "Failed to connect to Pod";
 			newPhase = Phase.DisplayError;
@@ -529,7 +529,7 @@ public class PodCalibrationPanel : SubFrame {
 	    completed = false;
 		// The channel name is taken from the selected dropdown text.
 		completed = await soundLevelMeter.Connect(slmChannelDropdown.options[slmChannelDropdown.value].text, calibrationCancellationSource.Token);
-		if (!completed || calibrationCancellationSource.IsCancellationRequested)
+		if (!completed || (calibrationCancellationSource?.IsCancellationRequested ?? true))
 		{
 			errorText = "Failed to connect to SLM";
 	        newPhase = Phase.DisplayError;
@@ -728,7 +728,7 @@ public class PodCalibrationPanel : SubFrame {
                     .Build());
 
 			
-			levelSPL = await soundLevelMeter.GetToneLevelSPL(frequency, MEASURE_SLM_TIME, calibrationCancellationSource.Token);
+			levelSPL = await soundLevelMeter.GetToneLevelSPL(frequency, MEASURE_SLM_TIME, calibrationCancellationSource?.Token ?? new CancellationToken(true));
 			// The reference was played at 20 dB attenuation, so adding 20 estimates the level at
 			// zero attenuation. The result is capped at MAX_LEVEL_SPL. For example, 72 dB SPL
 			// measured gives a ceiling of 92, and 85 measured gives 105, which is capped to 100.
@@ -785,7 +785,7 @@ public class PodCalibrationPanel : SubFrame {
 			var presentation = GetOscillatorPresentation(frequency, estimateAttenuation);
 			await clipPlayer.PlayOscillatorStimulusAsync(presentation);  
 			
-			levelSPL = await soundLevelMeter.GetToneLevelSPL(frequency, MEASURE_SLM_TIME, calibrationCancellationSource.Token); 
+			levelSPL = await soundLevelMeter.GetToneLevelSPL(frequency, MEASURE_SLM_TIME, calibrationCancellationSource?.Token ?? new CancellationToken(true)); 
 			double measuredLevelSPL = levelSPL;
 
 			StopTone();
@@ -851,7 +851,7 @@ public class PodCalibrationPanel : SubFrame {
 			calibrationToneStim.TargetRMS = 0.1 * MAX_ALLOWED_RMS;
 			await clipPlayer.PlayStreamAsync(calibrationToneSound.BuildStream(), false);  
 			
-			levelSPL = await soundLevelMeter.GetToneLevelSPL(frequency, MEASURE_SLM_TIME, calibrationCancellationSource.Token);
+			levelSPL = await soundLevelMeter.GetToneLevelSPL(frequency, MEASURE_SLM_TIME, calibrationCancellationSource?.Token ?? new CancellationToken(true));
 			presentationCeilingSPL = 20 + levelSPL;
 			presentationCeilingSPL = Math.Min(presentationCeilingSPL, MAX_LEVEL_SPL);
 			
@@ -902,7 +902,7 @@ public class PodCalibrationPanel : SubFrame {
 			calibrationToneStim.TargetRMS = estimateRMS;
 			await clipPlayer.PlayStreamAsync(calibrationToneSound.BuildStream(), false);  
 			
-			levelSPL = await soundLevelMeter.GetToneLevelSPL(frequency, MEASURE_SLM_TIME, calibrationCancellationSource.Token); 
+			levelSPL = await soundLevelMeter.GetToneLevelSPL(frequency, MEASURE_SLM_TIME, calibrationCancellationSource?.Token ?? new CancellationToken(true)); 
 			double measuredLevelSPL = levelSPL;
 
 			StopTone();
@@ -971,7 +971,7 @@ public class PodCalibrationPanel : SubFrame {
 			calibrationBandStim.TargetRMS = 0.1 * MAX_ALLOWED_RMS;
 			await clipPlayer.PlayStreamAsync(calibrationBandSound.BuildStream(), false);  
 			
-			levelSPL = await soundLevelMeter.GetNarrowBandLevelSPL(lowerFrequency, upperFrequency, MEASURE_SLM_TIME, calibrationCancellationSource.Token); 
+			levelSPL = await soundLevelMeter.GetNarrowBandLevelSPL(lowerFrequency, upperFrequency, MEASURE_SLM_TIME, calibrationCancellationSource?.Token ?? new CancellationToken(true)); 
 			presentationCeilingSPL = 20 + levelSPL;
 			presentationCeilingSPL = Math.Min(presentationCeilingSPL, MAX_LEVEL_SPL);
 			
@@ -1022,7 +1022,7 @@ public class PodCalibrationPanel : SubFrame {
 			calibrationBandStim.TargetRMS = estimateRMS;
 			await clipPlayer.PlayStreamAsync(calibrationBandSound.BuildStream(), false);  
 			
-			levelSPL = await soundLevelMeter.GetNarrowBandLevelSPL(lowerFrequency, upperFrequency, MEASURE_SLM_TIME, calibrationCancellationSource.Token); 
+			levelSPL = await soundLevelMeter.GetNarrowBandLevelSPL(lowerFrequency, upperFrequency, MEASURE_SLM_TIME, calibrationCancellationSource?.Token ?? new CancellationToken(true)); 
 			double measuredLevelSPL = levelSPL;
 			
 			StopTone();
@@ -1083,7 +1083,7 @@ public class PodCalibrationPanel : SubFrame {
 			calibrationBandStim.TargetRMS = 0.1 * MAX_ALLOWED_RMS;
 			await clipPlayer.PlayStreamAsync(calibrationBandSound.BuildStream(), false);  
 
-			levelSPL = await soundLevelMeter.GetBroadBandLevelSPL(MEASURE_SLM_TIME, calibrationCancellationSource.Token); 
+			levelSPL = await soundLevelMeter.GetBroadBandLevelSPL(MEASURE_SLM_TIME, calibrationCancellationSource?.Token ?? new CancellationToken(true)); 
 			presentationCeilingSPL = 20 + levelSPL;
 			presentationCeilingSPL = Math.Min(presentationCeilingSPL, MAX_LEVEL_SPL);
 			StopTone();
@@ -1132,7 +1132,7 @@ public class PodCalibrationPanel : SubFrame {
 			calibrationBandStim.TargetRMS = estimateRMS;
 			await clipPlayer.PlayStreamAsync(calibrationBandSound.BuildStream(), false);  
 			
-			levelSPL = await soundLevelMeter.GetBroadBandLevelSPL(MEASURE_SLM_TIME, calibrationCancellationSource.Token); 
+			levelSPL = await soundLevelMeter.GetBroadBandLevelSPL(MEASURE_SLM_TIME, calibrationCancellationSource?.Token ?? new CancellationToken(true)); 
 			double measuredLevelSPL = levelSPL;
 			
 			StopTone();
@@ -1195,7 +1195,7 @@ public class PodCalibrationPanel : SubFrame {
 		var presentation = GetOscillatorPresentation(frequency, expectedAttenuation);
 		await clipPlayer.PlayOscillatorStimulusAsync(presentation);  
 			
-		double levelSPL = await soundLevelMeter.GetToneLevelSPL(frequency, MEASURE_SLM_TIME, calibrationCancellationSource.Token); 
+		double levelSPL = await soundLevelMeter.GetToneLevelSPL(frequency, MEASURE_SLM_TIME, calibrationCancellationSource?.Token ?? new CancellationToken(true)); 
 		StopTone();
 		await Task.Delay(200);
 		if (calibrationCancellationSource?.IsCancellationRequested ?? true)
@@ -1242,7 +1242,7 @@ public class PodCalibrationPanel : SubFrame {
 		calibrationToneStim.TargetRMS = expectedRMS;
 		await clipPlayer.PlayStreamAsync(calibrationToneSound.BuildStream(), false);  
 			
-		double levelSPL = await soundLevelMeter.GetToneLevelSPL(frequency, MEASURE_SLM_TIME, calibrationCancellationSource.Token); 
+		double levelSPL = await soundLevelMeter.GetToneLevelSPL(frequency, MEASURE_SLM_TIME, calibrationCancellationSource?.Token ?? new CancellationToken(true)); 
 		StopTone();
 		await Task.Delay(200);
 		if (calibrationCancellationSource?.IsCancellationRequested ?? true)
@@ -1291,7 +1291,7 @@ public class PodCalibrationPanel : SubFrame {
 		calibrationBandStim.TargetRMS = expectedRMS;
 		await clipPlayer.PlayStreamAsync(calibrationBandSound.BuildStream(), false);  
 			
-		double levelSPL = await soundLevelMeter.GetNarrowBandLevelSPL(lowerFrequency, upperFrequency, MEASURE_SLM_TIME, calibrationCancellationSource.Token); 
+		double levelSPL = await soundLevelMeter.GetNarrowBandLevelSPL(lowerFrequency, upperFrequency, MEASURE_SLM_TIME, calibrationCancellationSource?.Token ?? new CancellationToken(true)); 
 		StopTone();
 		await Task.Delay(200);
 		if (calibrationCancellationSource?.IsCancellationRequested ?? true)
@@ -1336,7 +1336,7 @@ public class PodCalibrationPanel : SubFrame {
 		calibrationBandStim.TargetRMS = expectedRMS;
 		await clipPlayer.PlayStreamAsync(calibrationBandSound.BuildStream(), false);  
 			
-		double levelSPL = await soundLevelMeter.GetBroadBandLevelSPL(MEASURE_SLM_TIME, calibrationCancellationSource.Token); 
+		double levelSPL = await soundLevelMeter.GetBroadBandLevelSPL(MEASURE_SLM_TIME, calibrationCancellationSource?.Token ?? new CancellationToken(true)); 
 		StopTone();
 		await Task.Delay(200);
 		if (calibrationCancellationSource?.IsCancellationRequested ?? true)

@@ -269,7 +269,8 @@ namespace Pod
             if (profile is null)
             {
                 // With no calibration both dropdowns hold a single "n/a" entry; the handlers
-                // return early because profile is null.
+                // return early because profile is null, and rows left from an earlier calibration
+                // are hidden.
                 typeDropdown.ClearOptions();
                 typeDropdown.AddOptions(new List<string>() { "n/a" });
                 typeDropdown.value = 0;
@@ -279,6 +280,7 @@ namespace Pod
                 levelDropdown.value = 0;
 
                 calibrationDateText.text = "No Calibration";
+                LevelSelectionChanged(-1);
 
                 return;
             }
