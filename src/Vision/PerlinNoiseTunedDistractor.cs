@@ -11,6 +11,9 @@ namespace Vision
         // store orientation feature
         private float _spatialFrequency;
 
+        // the noise sprite made last, destroyed with its texture when the next one replaces it
+        private Sprite _noiseSprite;
+
         public override DistractorType DistractorType
         {
             get { return _type; }
@@ -106,7 +109,12 @@ namespace Vision
 
         private void RegenerateImage() 
         {
-            Image.sprite = PerlinNoiseCreator.GetNewSprite(100, 100, SpatialFrequency);
+            if (_noiseSprite != null)
+            {
+                Destroy(_noiseSprite.texture);
+                Destroy(_noiseSprite);
+            }
+            _noiseSprite = Image.sprite = PerlinNoiseCreator.GetNewSprite(100, 100, SpatialFrequency);
         }
 
         // Factory Log Function

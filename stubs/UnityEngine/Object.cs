@@ -1,5 +1,5 @@
-// Stand-in for UnityEngine.Object: the base of engine objects and Instantiate, which clones a
-// material or a GameObject with its components and children.
+// Stand-in for UnityEngine.Object: the base of engine objects, Destroy, and Instantiate, which
+// clones a material or a GameObject with its components and children.
 namespace UnityEngine
 {
     public class Object
@@ -9,6 +9,11 @@ namespace UnityEngine
         internal virtual Object CloneObject() => (Object)MemberwiseClone();
 
         public static T Instantiate<T>(T original) where T : Object => (T)original.CloneObject();
+
+        /// <summary>The engine frees the native memory of a texture or sprite here; the stand-in holds none.</summary>
+        public static void Destroy(Object obj)
+        {
+        }
 
         public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object
         {
