@@ -805,11 +805,11 @@ namespace Stimuli.Pod
             {
                 // Only the text before the first space is parsed, so the line "SS=0 sync" yields
                 // the key "SS" and the value 0.
-                var eqIndex = line.IndexOf(" ");
-                if (eqIndex == -1)
+                var spaceIndex = line.IndexOf(" ");
+                if (spaceIndex == -1)
                     throw new Exception("No space found in: " + line);
 
-                var args = line.Substring(0, eqIndex).Split('=');
+                var args = line.Substring(0, spaceIndex).Split('=');
                 // Assumes the text before the space contains '='. A non-integer value makes
                 // int.Parse throw, which ends loading.
                 var val = int.Parse(args[1]);
@@ -849,11 +849,11 @@ namespace Stimuli.Pod
             // does not match.
             int oldValue = GetValue(key);
             UpdateValue(key, value);
-            var msg = PodManager.TranslateKey(key);
-            var message = $"{msg}={value}";
+            var keyCode = PodManager.TranslateKey(key);
+            var message = $"{keyCode}={value}";
             // The Pod is expected to echo the command exactly. For example, "KEY=15" must come
             // back as "KEY=15", matched by the "KEY" prefix.
-            var success = await SendSimpleMessageAsync(message, msg, message);
+            var success = await SendSimpleMessageAsync(message, keyCode, message);
             if(showOutput)
                 Debug.Log($"Message \"{message}\" was " + (success ? "successful" : "unsuccessful"));
             if (!success)
@@ -871,9 +871,9 @@ namespace Stimuli.Pod
         {
             int oldValue = GetValue(key);
             UpdateValue(key, value);
-            var msg = PodManager.TranslateKey(key);
-            var message = $"{msg}={value}";
-            SendSynchronousMessage(message, msg, message, (success) =>
+            var keyCode = PodManager.TranslateKey(key);
+            var message = $"{keyCode}={value}";
+            SendSynchronousMessage(message, keyCode, message, (success) =>
             {
                 if (showOutput)
                     Debug.Log($"Message \"{message}\" was " + (success ? "successful" : "unsuccessful"));
