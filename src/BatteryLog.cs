@@ -392,7 +392,7 @@ public class BatteryLog : Logger
 	{
 		PushLine
 			(
-				"WordListMultipleChoice", run, startTime, endTime, endTime - startTime, numCorrect, totalAnswers, ((double)numCorrect / (double)totalAnswers), JsonValueToString(parameters), JsonValueToString(multipleChoiceAnswers)
+				"WordListMultipleChoice", run, startTime, endTime, endTime - startTime, numCorrect, totalAnswers, ((double)numCorrect / totalAnswers), JsonValueToString(parameters), JsonValueToString(multipleChoiceAnswers)
 			);
 	}
 	public void LogDrawingInstructions(int run, double startTime, double endTime, JsonObject parameters)

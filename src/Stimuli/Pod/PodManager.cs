@@ -441,7 +441,7 @@ namespace Stimuli.Pod
 
             int roundedAttenuationValue = GeneralMath.Clamp((int)Math.Round(attenuation * 10.0), 0, 1599);
 
-            Debug.Log($"Setting {channel} channel attenuation to {(double)roundedAttenuationValue / 10.0}");
+            Debug.Log($"Setting {channel} channel attenuation to {roundedAttenuationValue / 10.0}");
             // Compared against the cached device value; nothing is sent when it already matches.
             if (podStream.LeftAttenuation != roundedAttenuationValue)
             {
@@ -565,7 +565,7 @@ namespace Stimuli.Pod
             // Math.Round uses banker's rounding on .5.
             int roundedGainValue = (int)Math.Round(2 * gain);
 
-            Debug.Log($"Setting {channel} channel gain to {(double)roundedGainValue / 2.0}");
+            Debug.Log($"Setting {channel} channel gain to {roundedGainValue / 2.0}");
             if (podStream.LeftPreampGain != roundedGainValue)
             {
                 if (channel == AudioChannel.Left || channel == AudioChannel.Both)
