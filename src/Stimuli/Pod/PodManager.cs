@@ -251,21 +251,21 @@ namespace Stimuli.Pod
             // Pulse present time state (short state)
             if (pulsePresentTimeMS > 0)
             {
-                int fixedPresentTimeMS = (int)Math.Round(pulsePresentTimeMS / 10.0);  // Convert into pod state values into 10ms bins for short state
-                fixedPresentTimeMS = GeneralMath.Clamp(fixedPresentTimeMS, 20, 1000);
-                if (podStream.PulsePresentTime != fixedPresentTimeMS)
+                int fixedPresentTime = (int)Math.Round(pulsePresentTimeMS / 10.0);  // Convert into pod state values into 10ms bins for short state
+                fixedPresentTime = GeneralMath.Clamp(fixedPresentTime, 20, 1000);
+                if (podStream.PulsePresentTime != fixedPresentTime)
                 {
-                    await podStream.UpdateStateAsync(PodKey.PulsePresentTime, fixedPresentTimeMS);
+                    await podStream.UpdateStateAsync(PodKey.PulsePresentTime, fixedPresentTime);
                 }
             }
             // Pulse mute time state (short state)
             if (pulseMuteTimeMS > 0)
             {
-                int fixedMuteTimeMS = (int)Math.Round(pulseMuteTimeMS / 10.0);  // Convert into pod state values into 10ms bins for short state
-                fixedMuteTimeMS = GeneralMath.Clamp(fixedMuteTimeMS, 20, 1000);
-                if (podStream.PulseMuteTime != fixedMuteTimeMS)
+                int fixedMuteTime = (int)Math.Round(pulseMuteTimeMS / 10.0);  // Convert into pod state values into 10ms bins for short state
+                fixedMuteTime = GeneralMath.Clamp(fixedMuteTime, 20, 1000);
+                if (podStream.PulseMuteTime != fixedMuteTime)
                 {
-                    await podStream.UpdateStateAsync(PodKey.PulseMuteTime, fixedMuteTimeMS);
+                    await podStream.UpdateStateAsync(PodKey.PulseMuteTime, fixedMuteTime);
                 }
             }
         }
