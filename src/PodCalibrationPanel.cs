@@ -552,7 +552,7 @@ public class PodCalibrationPanel : SubFrame {
 				{
 					// The next frequency starts at 100 without a subtraction, because the
 					// measurement call below uses this value directly.
-					stimulusLevel = 100;
+					stimulusLevel = LEVEL_UPPER_BOUND;
 					frequencyIndex++;
 					// The noise floor and the ceiling depend on frequency, so they are cleared to
 					// force both to be measured again for the new frequency.
@@ -574,7 +574,7 @@ public class PodCalibrationPanel : SubFrame {
 				stimulusLevel -= LEVEL_STRIDE;
 				if (stimulusLevel < LEVEL_LOWER_BOUND)
 				{
-					stimulusLevel = 100;
+					stimulusLevel = LEVEL_UPPER_BOUND;
 					frequencyIndex++;
 					noiseFloorSPL = double.NaN;
 					presentationCeilingSPL = double.NaN;
@@ -592,7 +592,7 @@ public class PodCalibrationPanel : SubFrame {
 				stimulusLevel -= LEVEL_STRIDE;
 				if (stimulusLevel < LEVEL_LOWER_BOUND)
 				{
-					stimulusLevel = 100;
+					stimulusLevel = LEVEL_UPPER_BOUND;
 					frequencyIndex++;
 					noiseFloorSPL = double.NaN;
 					presentationCeilingSPL = double.NaN;
@@ -610,7 +610,7 @@ public class PodCalibrationPanel : SubFrame {
 				stimulusLevel -= LEVEL_STRIDE;
 				if (stimulusLevel < LEVEL_LOWER_BOUND)
 				{
-					stimulusLevel = 100;
+					stimulusLevel = LEVEL_UPPER_BOUND;
 					// phase + 1 depends on the declaration order of Phase. CalibrateLeft + 1 is
 					// CalibrationSetupRight, and CalibrateRight + 1 is CalibrationComplete.
 					// Reordering the enum would break this step.
