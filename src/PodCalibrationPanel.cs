@@ -785,8 +785,7 @@ public class PodCalibrationPanel : SubFrame {
 			var presentation = GetOscillatorPresentation(frequency, estimateAttenuation);
 			await clipPlayer.PlayOscillatorStimulusAsync(presentation);  
 			
-			levelSPL = await soundLevelMeter.GetToneLevelSPL(frequency, MEASURE_SLM_TIME, calibrationCancellationSource?.Token ?? new CancellationToken(true)); 
-			double measuredLevelSPL = levelSPL;
+			double measuredLevelSPL = await soundLevelMeter.GetToneLevelSPL(frequency, MEASURE_SLM_TIME, calibrationCancellationSource?.Token ?? new CancellationToken(true)); 
 
 			StopTone();
 			await Task.Delay(200);
@@ -902,8 +901,7 @@ public class PodCalibrationPanel : SubFrame {
 			calibrationToneStim.TargetRMS = estimateRMS;
 			await clipPlayer.PlayStreamAsync(calibrationToneSound.BuildStream(), false);  
 			
-			levelSPL = await soundLevelMeter.GetToneLevelSPL(frequency, MEASURE_SLM_TIME, calibrationCancellationSource?.Token ?? new CancellationToken(true)); 
-			double measuredLevelSPL = levelSPL;
+			double measuredLevelSPL = await soundLevelMeter.GetToneLevelSPL(frequency, MEASURE_SLM_TIME, calibrationCancellationSource?.Token ?? new CancellationToken(true)); 
 
 			StopTone();
 			await Task.Delay(200);
@@ -1022,8 +1020,7 @@ public class PodCalibrationPanel : SubFrame {
 			calibrationBandStim.TargetRMS = estimateRMS;
 			await clipPlayer.PlayStreamAsync(calibrationBandSound.BuildStream(), false);  
 			
-			levelSPL = await soundLevelMeter.GetNarrowBandLevelSPL(lowerFrequency, upperFrequency, MEASURE_SLM_TIME, calibrationCancellationSource?.Token ?? new CancellationToken(true)); 
-			double measuredLevelSPL = levelSPL;
+			double measuredLevelSPL = await soundLevelMeter.GetNarrowBandLevelSPL(lowerFrequency, upperFrequency, MEASURE_SLM_TIME, calibrationCancellationSource?.Token ?? new CancellationToken(true)); 
 			
 			StopTone();
 			await Task.Delay(200);
@@ -1132,8 +1129,7 @@ public class PodCalibrationPanel : SubFrame {
 			calibrationBandStim.TargetRMS = estimateRMS;
 			await clipPlayer.PlayStreamAsync(calibrationBandSound.BuildStream(), false);  
 			
-			levelSPL = await soundLevelMeter.GetBroadBandLevelSPL(MEASURE_SLM_TIME, calibrationCancellationSource?.Token ?? new CancellationToken(true)); 
-			double measuredLevelSPL = levelSPL;
+			double measuredLevelSPL = await soundLevelMeter.GetBroadBandLevelSPL(MEASURE_SLM_TIME, calibrationCancellationSource?.Token ?? new CancellationToken(true)); 
 			
 			StopTone();
 			await Task.Delay(200);
