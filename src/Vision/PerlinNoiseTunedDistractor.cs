@@ -8,7 +8,7 @@ namespace Vision
         // variable to store DistractorType
         private DistractorType _type = DistractorType.MAX;
 
-        // store orientation feature
+        // store spatial frequency feature
         private float _spatialFrequency;
 
         // the noise sprite made last, destroyed with its texture when the next one replaces it
